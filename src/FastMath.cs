@@ -4,8 +4,9 @@
  * zero, Lerp clamps its t, RoundToInt rounds halves to even, int Range excludes its max and float
  * Range includes it. PerlinNoise is this file's own 2D gradient noise, continuous and about 0..1
  * around 0.5; it does not reproduce Unity's values. V3, V2 and Col convert implicitly both ways
- * with Vector3, Vector2 and Color, and define no mixed operators with them, so V3 + Vector3 stays
- * a compile error instead of an ambiguous call. Only the members the mod uses are written.
+ * with Vector3, Vector2 and Color and have no other operators with them, so arithmetic that mixes
+ * V3 and Vector3 is ambiguous and call sites cast one side first. Only the members the mod uses
+ * are written.
  */
 using System;
 

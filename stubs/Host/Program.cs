@@ -169,9 +169,10 @@ public sealed class Game
         Console.WriteLine($"Edited {path}: {set}");
     }
 
+    /// <summary>Each enabled renderer: object, material, shader, vertex and triangle count; identical lines are counted once.</summary>
     private static void Look()
     {
-        int n = 0;
+        var lines = new List<string>();
         foreach (var r in Resources.FindObjectsOfTypeAll<MeshRenderer>())
         {
             if (!r.enabled || !r.gameObject.activeInHierarchy) continue;
@@ -179,11 +180,12 @@ public sealed class Game
             var mat = r.sharedMaterial;
             string on = r.transform.parent != null ? $" on {r.transform.parent.name}" : "";
             string colour = mesh != null && mesh.colors.Length > 0 ? $"  colour {mesh.colors[0]}" : "";
-            Console.WriteLine($"{r.name}{on}  material '{(mat != null ? mat.name : "none")}'  shader '{(mat != null && mat.shader != null ? mat.shader.name : "none")}'" +
-                              $"  verts {mesh?.vertexCount ?? 0}  tris {(mesh?.triangles.Length ?? 0) / 3}{colour}");
-            n++;
+            lines.Add($"{r.name}{on}  material '{(mat != null ? mat.name : "none")}'  shader '{(mat != null && mat.shader != null ? mat.shader.name : "none")}'" +
+                      $"  verts {mesh?.vertexCount ?? 0}  tris {(mesh?.triangles.Length ?? 0) / 3}{colour}");
         }
-        Console.WriteLine($"{n} renderers on screen.");
+        foreach (var g in lines.GroupBy(l => l))
+            Console.WriteLine(g.Count() > 1 ? $"{g.Key}  x{g.Count()}" : g.Key);
+        Console.WriteLine($"{lines.Count} renderers on screen.");
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
