@@ -397,6 +397,7 @@ namespace BetterBlood
         public static void TestSpray()
         {
             if (!BloodMaterials.EnsureReady()) return;
+            EnsureRenderer();
             Camera cam = Camera.main;
             // Falls back to the first active camera when Camera.main is null.
             if (cam == null)
@@ -683,7 +684,7 @@ namespace BetterBlood
                 float p = j.Age / j.Duration;
                 // A flow is constant. A pulse swells and fades as sin(π·1.15p)^0.6, reaching zero
                 // at about 87% of its duration and staying at zero after that.
-                float env = j.Flow ? 1f : MathfM.Pow(MathfM.Sin(3.1415927f * MathfM.Clamp01(p * 1.15f)), 0.6f);
+                float env = j.Flow ? 1f : MathfM.Pow(MathfM.Max(0f, MathfM.Sin(3.1415927f * MathfM.Clamp01(p * 1.15f))), 0.6f);
                 // Wobble offsets the Perlin sampling so simultaneous jets jitter differently.
                 float t = j.Age * 9f + j.Wobble;
                 V3 jitter = new V3(MathfM.PerlinNoise(t, 0) - 0.5f, MathfM.PerlinNoise(0, t) - 0.5f,

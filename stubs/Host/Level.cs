@@ -179,6 +179,7 @@ public sealed class Level
     {
         var root = new GameObject("PlayerRig");
         root.transform.position = new Vector3(0, 0, -3);
+        root.AddComponent<Rigidbody>();   // the rig is a physics body: blood never stains it
         var avatar = root.AddComponent<Il2CppSLZ.VRMK.Avatar>();
         avatar.surfaceData = _surfaces["Avatar Slime"];
         root.AddComponent<RigManager>()._avatar = avatar;

@@ -30,6 +30,7 @@ public sealed class Game
         "run <seconds>             play at 60 frames a second\n" +
         "menu [page/.../element] [+|-|on|off]   show the BoneMenu tree, or use an element\n" +
         "edit <Entry> <value>      edit UserData/MelonPreferences.cfg [MadnessBlood] while the game runs\n" +
+        "aim <yaw> <pitch>         turn your view (degrees; pitch up is positive)\n" +
         "door <degrees>            swing the door open\n" +
         "scene <name>              load another level\n" +
         "look                      what would be on screen\n" +
@@ -75,14 +76,18 @@ public sealed class Game
                     _keys.Add(Enum.Parse<KeyCode>(a[1], true));
                     Frames(1);
                     break;
-                case "run": Frames((int)MathF.Round(float.Parse(a[1], System.Globalization.CultureInfo.InvariantCulture) * 60f)); break;
+                case "run": Frames((int)MathF.Round(Number(a[1]) * 60f)); break;
                 case "menu":
                     if (!_boneLib) Console.WriteLine("BoneLib is not loaded (started with --no-bonelib).");
                     else Menu(line.Trim().Substring(4).Trim());
                     break;
                 case "edit": Edit(a[1], string.Join(' ', a.Skip(2))); break;
+                case "aim":
+                    Level.Camera.transform.localRotation = Quaternion.Euler(-Number(a[2]), Number(a[1]), 0f);
+                    Console.WriteLine($"Looking along {Level.Camera.transform.forward}.");
+                    break;
                 case "door":
-                    Level.Door.rotation = Quaternion.AngleAxis(float.Parse(a[1], System.Globalization.CultureInfo.InvariantCulture), Vector3.up);
+                    Level.Door.rotation = Quaternion.AngleAxis(Number(a[1]), Vector3.up);
                     Console.WriteLine($"Door swung to {a[1]} degrees.");
                     break;
                 case "scene": LoadScene(a[1], loadingFrames: 90); break;
@@ -136,7 +141,7 @@ public sealed class Game
     private void Hit(string[] a)
     {
         var col = Level.Targets[a[1].ToLowerInvariant()][a[2].ToLowerInvariant()];
-        float damage = float.Parse(a[3], System.Globalization.CultureInfo.InvariantCulture);
+        float damage = Number(a[3]);
         var type = a.Length > 4 ? Enum.Parse<AttackType>(a[4], true) : AttackType.Piercing;
         var centre = col.bounds.center;
         var from = a[1] == "player" ? centre + new Vector3(0, 0, 2.5f) : Level.Camera.transform.position;
@@ -153,6 +158,8 @@ public sealed class Game
         float hp = root.GetComponent<SubBehaviourHealth>()?.cur_hp ?? root.GetComponent<Enemy_Health>()?.cur_Health ?? root.GetComponent<Health>().curr_Health;
         Console.WriteLine($"Hit {root.name}/{col.name} for {damage} ({type}) at {rh.point}: health {hp}.");
     }
+
+    private static float Number(string s) => float.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>Edits the cfg as a user would in a text editor while the game runs.</summary>
     private static void Edit(string entry, string value)
