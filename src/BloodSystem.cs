@@ -121,14 +121,15 @@ namespace BetterBlood
         }
 
         /// <summary>
-        /// Zeroes _count without touching the array contents or the renderer, then empties every
-        /// emitter list and cache.
+        /// Zeroes _count without touching the array contents, empties every emitter list and cache,
+        /// then draws the empty pool once, since Tick may not draw again before the next hit.
         /// </summary>
         public static void Clear()
         {
             _count = 0;
             _wounds.Clear(); _jets.Clear(); _sCount = 0; _recent.Clear(); _bodyOf.Clear(); _ceiling.Clear();
             _stains.Clear();
+            if (_renderer != null && _renderer.Alive) _renderer.Draw(_drops, 0, _sOrder, _sLink, 0, _eyePos);
         }
 
         public static void Tick(float dt)

@@ -53,7 +53,11 @@ public sealed class Session : IDisposable
 
     public void Dispose()
     {
-        try { Quit(); }
+        try
+        {
+            Quit();
+            Game.Level?.Unload();   // its shaders and materials go, as when the game leaves a level
+        }
         finally
         {
             Console.SetOut(_console);
