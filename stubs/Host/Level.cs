@@ -1,9 +1,9 @@
 /*
- * The small level the example plays, built as the game would have it loaded: a room (floor, four
- * walls, ceiling), a kinematic door, a loose physics crate, four NPCs with body-part colliders
- * (red-blooded and organic, blue-surfaced with enemy health, a non-organic robot and a guard with
- * plain health), the player rig with its avatar and a camera, materials on the shaders a URP game
- * has loaded, and a light probe. Built-in shaders outlive a level; the level's own go with it.
+ * Stand-in for a level of the game, as the example plays it: a room (floor, four walls, ceiling),
+ * a kinematic door, a loose physics crate, four NPCs with body-part colliders (red-blooded and
+ * organic, blue-surfaced with enemy health, a non-organic robot and a guard with plain health),
+ * the player rig with its avatar and a camera, materials on the shaders a URP game has loaded, and
+ * a light probe. Built-in shaders outlive a level; the level's own go with it.
  */
 using Il2CppSLZ.Bonelab;
 using Il2CppSLZ.Data;

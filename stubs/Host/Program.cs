@@ -1,9 +1,9 @@
 /*
- * The example that does the host's part, as MelonLoader and the game would: it loads BoneLib
- * (unless started with --no-bonelib), finds the mod through its MelonInfo attribute, creates it with
- * a Harmony instance and calls its lifecycle; it loads the level and then plays it from typed
- * commands, one a line, from the terminal or piped in. Each frame advances Time, lets the
- * preferences watcher look at the cfg file and calls OnUpdate.
+ * Stand-in for MelonLoader and the game running the mod: the example that does the host's part.
+ * It loads BoneLib (unless started with --no-bonelib), finds the mod through its MelonInfo
+ * attribute, creates it with a Harmony instance and calls its lifecycle; it loads the level and then
+ * plays it from typed commands, one a line, from the terminal or piped in. Each frame advances
+ * Time, lets the preferences watcher look at the cfg file and calls OnUpdate.
  */
 using System.Reflection;
 using System.Runtime.CompilerServices;
