@@ -10,7 +10,6 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
         public static float realtimeSinceStartup { get; private set; }
-        public static int frameCount { get; private set; }
 
         /// <summary>The host's frame step: game time and real time both move by dt.</summary>
         public static void Advance(float dt)
@@ -18,7 +17,6 @@ namespace UnityEngine
             deltaTime = dt;
             time += dt;
             realtimeSinceStartup += dt;
-            frameCount++;
         }
     }
 

@@ -106,8 +106,6 @@ namespace UnityEngine
             return null;
         }
 
-        public T[] GetComponents<T>() where T : Component => Components.OfType<T>().Where(c => c).ToArray();
-
         public T GetComponentInParent<T>() where T : Component
         {
             for (Transform t = transform; t != null; t = t.parent)
@@ -166,8 +164,6 @@ namespace UnityEngine
 
         public Transform parent => _parent;
         public Transform root => _parent == null ? this : _parent.root;
-        public int childCount => Children.Count;
-        public Transform GetChild(int i) => Children[i];
 
         public Vector3 position
         {
@@ -219,13 +215,6 @@ namespace UnityEngine
         {
             Vector3 l = Quaternion.Inverse(rotation) * v, s = lossyScale;
             return new Vector3(Div(l.x, s.x), Div(l.y, s.y), Div(l.z, s.z));
-        }
-
-        public Transform Find(string n)
-        {
-            foreach (var c in Children)
-                if (c.name == n) return c;
-            return null;
         }
 
         private static float Div(float a, float b) => b == 0f ? 0f : a / b;

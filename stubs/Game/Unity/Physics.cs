@@ -32,7 +32,6 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public bool isKinematic { get; set; }
-        public Vector3 velocity { get; set; }
     }
 
     public abstract class Collider : Component

@@ -95,7 +95,6 @@ namespace UnityEngine
         }
 
         public void SetPixels32(Il2CppStructArray<Color32> colors) => _pixels = (Color32[])colors.Items.Clone();
-        public Color32 GetPixel32(int x, int y) => _pixels[y * width + x];
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }
 
@@ -170,9 +169,7 @@ namespace UnityEngine
 
         public void EnableKeyword(string k) => _keywords.Add(k);
         public void DisableKeyword(string k) => _keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => _keywords.Contains(k);
         public void SetOverrideTag(string tag, string value) => _tags[tag] = value;
-        public string GetTag(string tag, bool searchFallbacks) => _tags.TryGetValue(tag, out var v) ? v : "";
 
         public void SetFloat(string n, float v) => _values[n] = v;
         public float GetFloat(string n) => _values.TryGetValue(n, out var v) && v is float f ? f : 0f;
@@ -196,7 +193,6 @@ namespace UnityEngine
 
         public Bounds bounds { get; set; }
         public int vertexCount => _vertices.Length;
-        public bool IsDynamic { get; private set; }
 
         public Il2CppStructArray<Vector3> vertices { get => _vertices; set => _vertices = (Vector3[])value.Items.Clone(); }
         public Il2CppStructArray<Vector3> normals { get => _normals; set => _normals = (Vector3[])value.Items.Clone(); }
@@ -214,7 +210,7 @@ namespace UnityEngine
             }
         }
 
-        public void MarkDynamic() => IsDynamic = true;
+        public void MarkDynamic() { }
 
         public void Clear(bool keepVertexLayout = true)
         {
