@@ -136,8 +136,12 @@ public class JobTests
         using var s = new Session();
         s.Do("hit red chest 200", "hit guard chest 2");
         Assert.Contains(Wounds, w => w.Anchor.root.name == "NPC_Guard");
+        // The living guard's arterial pulses fade to zero without NaN drops.
+        s.Do("run 3");
+        var drops = Session.Field<Droplet[]>(typeof(BloodSystem), "_drops").Take(Drops);
+        Assert.All(drops, d => Assert.True(float.IsFinite(d.Pos.x) && float.IsFinite(d.Radius)));
         // Past BleedDuration x 1.4 (14 s x 1.4): the living guard's wounds are over, the corpse's are not.
-        s.Do("run 21");
+        s.Do("run 18");
         Assert.NotEmpty(Wounds);
         Assert.All(Wounds, w => Assert.Equal("NPC_Red", w.Anchor.root.name));
 
