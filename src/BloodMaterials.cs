@@ -80,10 +80,11 @@ internal static class BloodMaterials
 
     public static void Invalidate()
     {
-        // Only the flags and the per-colour stain cache are reset; DropletMat and StainMat stay
-        // assigned until the next Init replaces them.
+        // Only the flags and the per-colour stain cache are reset; DropletMat, StainMat and the
+        // dropped per-colour copies stay in use until the next Init replaces and destroys them.
         Ready = false;
         Failed = false;
+        _replaced.AddRange(_stainByColor.Values);
         _stainByColor.Clear();
     }
 
@@ -156,6 +157,12 @@ internal static class BloodMaterials
             Failed = true;
             return;
         }
+
+        // The materials the new pair replaces, and the per-colour copies Invalidate dropped, are
+        // destroyed; the callers move the renderer and stains onto the new pair in the same frame.
+        _replaced.Add(DropletMat); _replaced.Add(StainMat);
+        foreach (Material old in _replaced) if (old != null) UnityEngine.Object.Destroy(old);
+        _replaced.Clear();
 
         // The fields are written only after both builds succeed, so a half-built pair is never
         // published. Each rank is the matching index in its shader list, 99 for the fallback, or 0
@@ -632,5 +639,7 @@ internal static class BloodMaterials
     /// Keyed by BloodTextures.Key and emptied by both Init and Invalidate.
     /// </summary>
     static readonly Dictionary<int, Material> _stainByColor = new Dictionary<int, Material>();
+    /// <summary>Per-colour copies dropped by Invalidate, destroyed by the next successful Init.</summary>
+    static readonly List<Material> _replaced = new List<Material>();
     static int _stainRank = int.MaxValue, _dropletRank = int.MaxValue;
 }

@@ -143,10 +143,11 @@ namespace BetterBlood
                 float w = d.Radius, stretch = d.Radius + MathfM.Min(s * 0.018f, 0.12f);
                 // Side is perpendicular to both the heading and the view ray, scaled to half-width
                 // Radius; when the view ray is parallel to the heading the cross product vanishes
-                // and world up is used instead.
+                // and world up is used instead, or world right for a near-vertical heading.
                 V3 side = V3.Cross(dir, eye - d.Pos);
                 float k = side.sqrMagnitude;
-                side = k > 1e-10f ? side * (w / MathfM.Sqrt(k)) : V3.Cross(dir, V3.up).normalized * w;
+                side = k > 1e-10f ? side * (w / MathfM.Sqrt(k))
+                    : V3.Cross(dir, MathfM.Abs(dir.y) < 0.9f ? V3.up : V3.right).normalized * w;
                 V3 head = d.Pos + dir * d.Radius, tail = d.Pos - dir * stretch;
                 int vi = i * VertsPer;
                 _verts[vi+0] = tail - side; _verts[vi+1] = tail + side;

@@ -77,7 +77,10 @@ namespace BetterBlood
         public void Clear()
         {
             foreach (var b in _all)
+            {
                 if (b.Go != null) Object.Destroy(b.Go);
+                if (b.Mesh != null) Object.Destroy(b.Mesh);
+            }
             _all.Clear();
             _open.Clear();
             _fifo.Clear();
@@ -200,11 +203,11 @@ namespace BetterBlood
             }
 
             // Walks backwards so RemoveAt does not skip the next batch; batches whose GameObject
-            // was destroyed elsewhere are dropped here.
+            // was destroyed elsewhere are dropped here with their mesh.
             for (int i = _all.Count - 1; i >= 0; i--)
             {
                 var b = _all[i];
-                if (b.Go == null) { _all.RemoveAt(i); continue; }
+                if (b.Go == null) { if (b.Mesh != null) Object.Destroy(b.Mesh); _all.RemoveAt(i); continue; }
                 if (!b.Dirty || now < b.NextUpload) continue;
                 b.NextUpload = now + 0.1f;
                 // Compaction runs just before an upload, so its array rewrite is paid at most once

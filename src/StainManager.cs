@@ -81,13 +81,17 @@ internal sealed class StainManager
 
     public void Clear()
     {
-        // Destroys live and pooled objects, empties every list and the batches, then destroys the
-        // root.
+        // Destroys live and pooled objects with their meshes, empties every list and the batches,
+        // then destroys the root.
         foreach (var s in _active)
         {
             if (s.Go != null)
             {
                 UnityEngine.Object.Destroy(s.Go);
+            }
+            if (s.Mesh != null)
+            {
+                UnityEngine.Object.Destroy(s.Mesh);
             }
         }
 
@@ -96,6 +100,10 @@ internal sealed class StainManager
             if (s.Go != null)
             {
                 UnityEngine.Object.Destroy(s.Go);
+            }
+            if (s.Mesh != null)
+            {
+                UnityEngine.Object.Destroy(s.Mesh);
             }
         }
 
@@ -408,7 +416,11 @@ internal sealed class StainManager
         for (int i = _active.Count - 1; i >= 0; i--)
         {
             var s = _active[i];
-            if (s.Parented && s.Go == null) { _active.RemoveAt(i); continue; }   // parent died and took the decal with it
+            if (s.Parented && s.Go == null)   // parent died and took the decal with it; its mesh goes too
+            {
+                if (s.Mesh != null) UnityEngine.Object.Destroy(s.Mesh);
+                _active.RemoveAt(i); continue;
+            }
 
             // age → fade → convert
             if (life > 0f)
@@ -604,8 +616,13 @@ internal sealed class StainManager
     {
         _active.RemoveAt(index);
         if (s.Kind == StainKind.Pool) _pools.Remove(s);
-        // A stain whose object was destroyed along with its parent is dropped, not pooled.
-        if (s.Go == null) return;
+        // A stain whose object was destroyed along with its parent is dropped, not pooled, and its
+        // mesh goes with it.
+        if (s.Go == null)
+        {
+            if (s.Mesh != null) UnityEngine.Object.Destroy(s.Mesh);
+            return;
+        }
         s.Go.SetActive(false);
         if (s.Parented) s.T!.SetParent(Root, false);   // detach from a ragdoll the moment we pool, so nothing outlives its bone
         _free.Push(s);
