@@ -30,11 +30,11 @@ internal sealed class SplatMesh
     private readonly List<int> _t = new List<int>(2048);
 
     // Texture atlas cells: round blobs and streaks.
-    private static readonly RectM Disc = BloodTextures.CellRect(2);
+    private static readonly RectM Disc = BloodTextures.CellRect(BloodTextures.CellDisc);
     /// <summary>
     /// Blob maps every fan into Disc, and Drip spreads each streak across Line's width.
     /// </summary>
-    private static readonly RectM Line = BloodTextures.CellRect(3);
+    private static readonly RectM Line = BloodTextures.CellRect(BloodTextures.CellLine);
 
     public int VertexCount => _v.Count;
 
@@ -122,7 +122,7 @@ internal sealed class SplatMesh
         float height = MathfM.Clamp(r0 * 0.14f, 0.0006f, 0.0026f);
 
         // outline of the main stain: noisy ellipse plus a tail bulge along the travel axis
-        float dn(float th)
+        float outline(float th)
         {
             float r = Ellipse(th, MathfM.PI * 0.5f, a, b) * h.Eval(th);
             // A Gaussian bump 0.3 rad wide sits on the travel axis. It adds the full r0 × tail on
@@ -133,7 +133,7 @@ internal sealed class SplatMesh
         }
 
         // main stain
-        Blob(o, dn, MathfM.Clamp(MathfM.RoundToInt(r0 * 1600f), 14, 30), 0.12f, height);
+        Blob(o, outline, MathfM.Clamp(MathfM.RoundToInt(r0 * 1600f), 14, 30), 0.12f, height);
 
         // ring of lobes in the travel direction
         float cone = MathfM.Lerp(MathfM.PI, 0.45f, MathfM.Clamp01((elong - 1f) / 2f));
@@ -146,26 +146,26 @@ internal sealed class SplatMesh
             var dir = new V2(MathfM.Cos(th), MathfM.Sin(th));
             // Starting at 85% of the outline radius makes each lobe overlap the core, so no gap
             // shows between them.
-            float bodyR = dn(th) * 0.85f;
+            float bodyR = outline(th) * 0.85f;
             float gap = r0 * Rng.Range(0.5f, 1.7f) * (0.6f + speed * 0.15f);
             float ringR = r0 * Rng.Range(0.1f, 0.22f);
             // Centred half a gap out with half-length gap/2 along its own angle, the lobe spans
             // from the core rim to bodyR + gap.
             var c = o + dir * (bodyR + gap * 0.5f);
-            Ellipse2(c, th, gap * 0.5f, ringR, 0.06f, 8, height * 0.45f);
+            NoisyEllipse(c, th, gap * 0.5f, ringR, 0.06f, 8, height * 0.45f);
             if (Rng.value < 0.75f)
             {
                 float reach = ringR * Rng.Range(1f, 1.8f) * MathfM.Sqrt(elong) * 0.8f;
-                Ellipse2(o + dir * (bodyR + gap + ringR * 1.4f), th, reach, ringR * Rng.Range(0.9f, 1.5f), 0.08f, 7, height * 0.6f);
+                NoisyEllipse(o + dir * (bodyR + gap + ringR * 1.4f), th, reach, ringR * Rng.Range(0.9f, 1.5f), 0.08f, 7, height * 0.6f);
             }
         }
 
         // compact fragments trailing the axis
-        int tailor = MathfM.Clamp(MathfM.FloorToInt(Rng.value * (2f + speed * 2.4f)), 0, 16);
+        int fragments = MathfM.Clamp(MathfM.FloorToInt(Rng.value * (2f + speed * 2.4f)), 0, 16);
         // Fragments start beyond the stain's reach along its long axis, or beyond its half-width b
         // if that is larger.
         float tailReach = MathfM.Max(a + tail * r0, b);
-        for (int i = 0; i < tailor; i++)
+        for (int i = 0; i < fragments; i++)
         {
             float th = MathfM.PI * 0.5f + Gauss() * cone;
             var dir = new V2(MathfM.Cos(th), MathfM.Sin(th));
@@ -176,7 +176,7 @@ internal sealed class SplatMesh
             float tw = MathfM.Sqrt(elong);
             // Fragments stay stretched along +y rather than along their own angle. Ones under 3 mm
             // use 6 segments to save vertices.
-            Ellipse2(o + dir * d, MathfM.PI * 0.5f, tr * tw, tr, 0.1f, tr < 0.003f ? 6 : 8,
+            NoisyEllipse(o + dir * d, MathfM.PI * 0.5f, tr * tw, tr, 0.1f, tr < 0.003f ? 6 : 8,
                  MathfM.Min(height * 0.5f, tr * 0.5f));
         }
     }
@@ -188,7 +188,7 @@ internal sealed class SplatMesh
     {
         // Uses the same area-preserving stretch as Splat, capped at 3.
         elong = MathfM.Clamp(elong, 1f, 3f);
-        Ellipse2(V2.zero, MathfM.PI * 0.5f, r * MathfM.Sqrt(elong), r / MathfM.Sqrt(elong), 0.12f, 7, MathfM.Clamp(r * 0.25f, 0.0003f, 0.001f));
+        NoisyEllipse(V2.zero, MathfM.PI * 0.5f, r * MathfM.Sqrt(elong), r / MathfM.Sqrt(elong), 0.12f, 7, MathfM.Clamp(r * 0.25f, 0.0003f, 0.001f));
     }
 
     /// <summary>
@@ -281,11 +281,11 @@ internal sealed class SplatMesh
         float dr = width * 0.78f;
         // The bead sits a quarter of its radius past the last ring, so it overlaps the end of the
         // streak.
-        Ellipse2(prev + new V2(0f, -dr * 0.25f), MathfM.PI * 0.5f, dr * 1.15f, dr, 0.05f, 12, dr * 0.45f);
+        NoisyEllipse(prev + new V2(0f, -dr * 0.25f), MathfM.PI * 0.5f, dr * 1.15f, dr, 0.05f, 12, dr * 0.45f);
     }
 
     /// <summary>Noisy ellipse rotated by rot, with half-axes along and across.</summary>
-    private void Ellipse2(V2 c, float rot, float along, float across, float noise, int segs, float height)
+    private void NoisyEllipse(V2 c, float rot, float along, float across, float noise, int segs, float height)
     {
         Harmonics h = Harmonics.Make(2, 5, noise, 0, 0f);
         Blob(c, (float th) => Ellipse(th, rot, along, across) * h.Eval(th), segs, 0.12f, height);
