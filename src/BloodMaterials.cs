@@ -144,7 +144,7 @@ internal static class BloodMaterials
         // ---------- stains
         Material sm = Build("MadnessBlood_Stains", flat ? "" : Settings.StainMaterial.Value,
                             flat ? FlatShaders : StainShaders, byShader,
-                            BloodTextures.StainAtlas((FastMath.Col)Settings.ParsedBloodColor(), flat), 2999,
+                            BloodTextures.StainAtlas(Settings.ParsedBloodColor(), flat), 2999,
                             out bool sLit, out int sRank, flat);
 
         // Queue 3001 for droplets and 2999 for stains puts both past the opaque range and draws
@@ -371,7 +371,7 @@ internal static class BloodMaterials
         // Null until Init has produced StainMat.
         if (StainMat == null) return null;
         // Colours that produce the same key share one material.
-        int key = BloodTextures.Key((FastMath.Col)blood);
+        int key = BloodTextures.Key(blood);
         // A cached material that the engine has destroyed compares equal to null, so it is
         // rebuilt.
         if (_stainByColor.TryGetValue(key, out Material mat) && mat != null)
@@ -391,7 +391,7 @@ internal static class BloodMaterials
         // Cloning StainMat keeps all of Configure's settings; only the main texture is swapped for
         // this colour's atlas, in the current flat or normal style.
         mat = new Material(StainMat) { name = "MadnessBlood_Stains_" + key.ToString() };
-        SetMainTexture(mat, BloodTextures.StainAtlas((FastMath.Col)blood, IsFlat));
+        SetMainTexture(mat, BloodTextures.StainAtlas(blood, IsFlat));
         mat.hideFlags = HideFlags.DontUnloadUnusedAsset;
         _stainByColor[key] = mat;
         return mat;

@@ -39,8 +39,8 @@ namespace BetterBlood
         /// Maps a collider pointer to the body pointer BodyId resolved for it. IntPtr.Zero is
         /// cached too, so colliders without a body are not looked up again.
         /// </summary>
-        private static readonly System.Collections.Generic.Dictionary<IntPtr, IntPtr> _bodyOf =
-            new System.Collections.Generic.Dictionary<IntPtr, IntPtr>();
+        private static readonly Dictionary<IntPtr, IntPtr> _bodyOf =
+            new Dictionary<IntPtr, IntPtr>();
         /// <summary>
         /// Resolves a collider to its nearest parent RigManager, then its PuppetMaster, then its
         /// attached rigidbody, and otherwise IntPtr.Zero. An exception during the lookup also
@@ -50,8 +50,7 @@ namespace BetterBlood
         {
             if (c == null) return IntPtr.Zero;
             IntPtr cp = c.Pointer;
-            IntPtr cached;
-            if (_bodyOf.TryGetValue(cp, out cached)) return cached;
+            if (_bodyOf.TryGetValue(cp, out IntPtr cached)) return cached;
             IntPtr r = IntPtr.Zero;
             try
             {
@@ -361,7 +360,7 @@ namespace BetterBlood
                 if (mc == null || mc.convex)
                 {
                     // the reported point may lie off the collider - only snap when it is close
-                    V3 cpt = (V3)c.ClosestPoint((Vector3)p);
+                    V3 cpt = c.ClosestPoint(p);
                     V3 sep = p - cpt; float d2 = sep.sqrMagnitude;
                     // A point within 0.5 m (d2 < 0.25) snaps to the closest surface point. The
                     // normal is replaced by the separation direction when the two agree poorly
@@ -378,16 +377,16 @@ namespace BetterBlood
                 if (dir.sqrMagnitude > 1e-4f)
                 {
                     // First ray: along the hit direction, ending at the reported point.
-                    r = new Ray((Vector3)(p - dir * far), (Vector3)dir);
-                    if (c.Raycast(r, out var rh, far * 1.05f)) { n = (V3)rh.normal; return (V3)rh.point; }
+                    r = new Ray(p - dir * far, dir);
+                    if (c.Raycast(r, out var rh, far * 1.05f)) { n = rh.normal; return rh.point; }
                 }
                 // Second ray: inward from outside the point, along the line from the bounds
                 // center. When the point sits at the center, the current normal gives the
                 // direction.
                 V3 d = p - (V3)b.center;
                 d = d.sqrMagnitude > 1e-6f ? d.normalized : n;
-                r = new Ray((Vector3)(p + d * far), (Vector3)(-d));
-                if (c.Raycast(r, out var rh2, far * 1.05f)) { n = (V3)rh2.normal; return (V3)rh2.point; }
+                r = new Ray(p + d * far, -d);
+                if (c.Raycast(r, out var rh2, far * 1.05f)) { n = rh2.normal; return rh2.point; }
             }
             catch { }
             // Both rays missing, or any exception, keeps the reported point and normal.
@@ -407,12 +406,12 @@ namespace BetterBlood
             if (cam == null) { MelonLogger.Warning("MadnessBlood: no camera found for the test spray."); return; }
 
             Transform ct = cam.transform;
-            V3 fwd = (V3)ct.forward;
+            V3 fwd = ct.forward;
             float dist = 1.2f;
             // Mask ~4 skips layer 2 and triggers are ignored. The spray stops 1.2 m short of a
             // wall, clamped to 0.5–3 m: a wall at 2 m gives 0.8 m. With no hit the default of 1.2
             // m is kept.
-            if (Physics.Raycast(ct.position, (Vector3)fwd, out var wall, 12f, ~4, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(ct.position, fwd, out var wall, 12f, ~4, QueryTriggerInteraction.Ignore))
                 dist = MathfM.Clamp(wall.distance - 1.2f, 0.5f, 3f);
             V3 at = (V3)ct.position + fwd * dist;
             float testLight = LightSampler.Sample(at, -fwd, BloodMaterials.DropletIsLit);
@@ -438,12 +437,12 @@ namespace BetterBlood
             {
                 // The ray starts 0.9 m past the entry and looks back along the hit direction,
                 // finding the far face of the same collider.
-                var ray = new Ray((Vector3)(entry + dir * 0.9f), (Vector3)(-dir));
+                var ray = new Ray(entry + dir * 0.9f, -dir);
                 // The hit must lie more than 2 cm ahead of the entry, so thin colliders whose back
                 // face is the entry point produce no exit.
                 if (col.Raycast(ray, out var rh, 0.9f) && (0.9f - rh.distance) > 0.02f)
                 {
-                    p = (V3)rh.point; n = (V3)rh.normal; return true;
+                    p = rh.point; n = rh.normal; return true;
                 }
             }
             catch { }
@@ -485,8 +484,8 @@ namespace BetterBlood
             if (anchor != null)
             {
                 w.Anchored = true;
-                w.LocalPos = (V3)anchor.InverseTransformPoint((Vector3)p);
-                w.LocalNormal = (V3)anchor.InverseTransformDirection((Vector3)n);
+                w.LocalPos = anchor.InverseTransformPoint(p);
+                w.LocalNormal = anchor.InverseTransformDirection(n);
             }
             _wounds.Add(w);
         }
@@ -506,8 +505,8 @@ namespace BetterBlood
                 {
                     // A destroyed or inactive anchor ends the wound at once.
                     if (w.Anchor == null || !w.Anchor.gameObject.activeInHierarchy) { _wounds.RemoveAt(i); continue; }
-                    w.Pos = (V3)w.Anchor.TransformPoint((Vector3)w.LocalPos);
-                    w.Normal = (V3)w.Anchor.TransformDirection((Vector3)w.LocalNormal).normalized;
+                    w.Pos = w.Anchor.TransformPoint(w.LocalPos);
+                    w.Normal = w.Anchor.TransformDirection(w.LocalNormal).normalized;
                 }
 
                 bool alive = true;
@@ -572,13 +571,13 @@ namespace BetterBlood
         private static void Ooze(Wound w)
         {
             // floor right below? - feed the pool there directly
-            if (Physics.Raycast((Vector3)(w.Pos + V3.up * 0.04f), Vector3.down, out var floor, 0.16f, ~4, QueryTriggerInteraction.Ignore) &&
+            if (Physics.Raycast(w.Pos + V3.up * 0.04f, Vector3.down, out var floor, 0.16f, ~4, QueryTriggerInteraction.Ignore) &&
                 floor.rigidbody == null && floor.normal.y > 0.6f)
             {
                 // The ray runs from 4 cm above the wound to 12 cm below it. Only static, fairly
                 // flat floors (normal.y > 0.6) are fed directly, without spawning droplets.
-                _stains.Feed((V3)floor.point, (V3)floor.normal, Rng.Range(0.6f, 1.2f),
-                    LightSampler.Sample((V3)floor.point, (V3)floor.normal, BloodMaterials.StainIsLit), w.Color);
+                _stains.Feed(floor.point, floor.normal, Rng.Range(0.6f, 1.2f),
+                    LightSampler.Sample(floor.point, floor.normal, BloodMaterials.StainIsLit), w.Color);
                 return;
             }
 
@@ -685,7 +684,7 @@ namespace BetterBlood
                 float p = j.Age / j.Duration;
                 // A flow is constant. A pulse swells and fades as sin(π·1.15p)^0.6, reaching zero
                 // at about 87% of its duration and staying at zero after that.
-                float env = j.Flow ? 1f : MathfM.Pow(MathfM.Max(0f, MathfM.Sin(3.1415927f * MathfM.Clamp01(p * 1.15f))), 0.6f);
+                float env = j.Flow ? 1f : MathfM.Pow(MathfM.Max(0f, MathfM.Sin(MathfM.PI * MathfM.Clamp01(p * 1.15f))), 0.6f);
                 // Wobble offsets the Perlin sampling so simultaneous jets jitter differently.
                 float t = j.Age * 9f + j.Wobble;
                 V3 jitter = new V3(MathfM.PerlinNoise(t, 0) - 0.5f, MathfM.PerlinNoise(0, t) - 0.5f,
@@ -962,11 +961,10 @@ namespace BetterBlood
         private static V3 RandomInCone(V3 dir, float deg)
         {
             V3 a = dir.sqrMagnitude > 1e-8f ? dir.normalized : V3.forward;
-            V3 t = a, u, v;
             // u and v complete an orthonormal basis around the axis. Up is swapped for right near
             // vertical to avoid a degenerate cross product.
-            u = V3.Cross(t, MathfM.Abs(t.y) < 0.95f ? V3.up : V3.right).normalized;
-            v = V3.Cross(a, u);
+            V3 u = V3.Cross(a, MathfM.Abs(a.y) < 0.95f ? V3.up : V3.right).normalized;
+            V3 v = V3.Cross(a, u);
             float phi = Rng.Range(0f, 6.2831855f);
             // Offsets are picked uniformly over a disk of radius tan(deg) one unit along the axis.
             // For 28° that radius is about 0.53; the square root spreads the samples evenly over

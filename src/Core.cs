@@ -47,8 +47,7 @@ public class Core : MelonMod
             }
         }
 
-        string hooks = $"Hooks installed: {ok}" + (failed > 0 ? $", {failed} failed (see above)." : ".");
-        MelonLogger.Msg(hooks);
+        MelonLogger.Msg($"Hooks installed: {ok}" + (failed > 0 ? $", {failed} failed (see above)." : "."));
         MelonLogger.Msg($"MadnessBlood {Mod.Version} loaded. Settings: UserData/MelonPreferences.cfg [MadnessBlood]." +
             (_testKey != KeyCode.None ? $" Press {_testKey} on the desktop keyboard for a test spray." : ""));
     }

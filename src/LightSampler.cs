@@ -69,14 +69,13 @@ namespace BetterBlood
                 // The one-element buffers are allocated once and reused on every call.
                 _dirs ??= new Il2CppStructArray<Vector3>(1);
                 _results ??= new Il2CppStructArray<Color>(1);
-                SphericalHarmonicsL2 sh;
-                LightProbes.GetInterpolatedProbe(pos, null, out sh);
+                LightProbes.GetInterpolatedProbe(pos, null, out SphericalHarmonicsL2 sh);
                 float probeEnergy = MathfM.Abs(sh[0, 0]) + MathfM.Abs(sh[1, 0]) + MathfM.Abs(sh[2, 0]);
                 if (probeEnergy < 0.00001f) return 1f; // probe returned zero: no light data here, leave the tint alone
                 V3 n0 = normal.sqrMagnitude > 0.01f ? normal.normalized : V3.up;
                 _dirs[0] = n0;
                 sh.Evaluate(_dirs, _results);
-                Col c = (Col)_results[0];
+                Col c = _results[0];
                 // Luma weights reduce the color to a brightness, which is boosted by 1.4 and
                 // clamped: grey 0.5 gives 0.7, and anything above about 0.71 clamps to 1.
                 return MathfM.Clamp((c.r * 0.3f + c.g * 0.59f + c.b * 0.11f) * 1.4f, Settings.MinBrightness.Value, 1f);

@@ -288,7 +288,7 @@ namespace BetterBlood
             {
                 // Starts at 1024 vertices and doubles, so a need of 2500 gives 4096; the vertex
                 // capacity is capped at MaxBatchVerts, which Add never exceeds.
-                int cap = b.V == null ? 1024 : (int)b.V.Length;
+                int cap = b.V == null ? 1024 : b.V.Length;
                 while (cap < verts) cap *= 2;
                 cap = MathfM.Min(cap, MaxBatchVerts);
                 var v = new Il2CppStructArray<Vector3>(cap);
@@ -302,7 +302,7 @@ namespace BetterBlood
             if (b.I == null || b.I.Length < idx)
             {
                 // Index capacity starts at 3072 and doubles with no cap.
-                int cap = b.I == null ? 3072 : (int)b.I.Length;
+                int cap = b.I == null ? 3072 : b.I.Length;
                 while (cap < idx) cap *= 2;
                 var t = new Il2CppStructArray<int>(cap);
                 for (int i = 0; i < b.Idx; i++) t[i] = b.I[i];

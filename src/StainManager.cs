@@ -551,7 +551,7 @@ internal sealed class StainManager
                 // A floor is a hit within 3 cm along Down whose normal.y exceeds 0.6, a slope
                 // under about 53 degrees; reachedFloor gets that hit point and normal.
                 s.Done = true;
-                reachedFloor((V3)hit.point, (V3)hit.normal, s.Color);
+                reachedFloor(hit.point, hit.normal, s.Color);
                 return;
             }
 

@@ -42,12 +42,11 @@ internal static class HitBridge
             try { collider = attack.collider; } catch { }
 
             // the attack's reported origin is used as the wound position
-            var point = (Vector3)attack.origin;
+            var point = attack.origin;
             if (point == Vector3.zero && collider != null)
             {
                 // a zero origin falls back to the centre of the hit collider
-                var b = collider.bounds;
-                point = b.center;
+                point = collider.bounds.center;
             }
             // With neither an origin nor a collider, the hit is dropped.
             if (point == Vector3.zero) return;
