@@ -10,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using BetterBlood.FastMath;
 using UnityEngine;
-using MathfM = BetterBlood.FastMath.MathfM;
 
 namespace BetterBlood;
 

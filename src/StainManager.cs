@@ -119,7 +119,7 @@ internal sealed class StainManager
         _root = null;
     }
 
-    /// <summary>Ring resize / shader rebuild while horror is active.</summary>
+    /// <summary>After a material rebuild: puts every stain on the current materials.</summary>
     public void RefreshMaterials()
     {
         // Live stains get their colour's material, or the default if there is none; pooled ones

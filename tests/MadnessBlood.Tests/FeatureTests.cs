@@ -1,4 +1,4 @@
-// One test per job of DESIGN.md's list, driven through the example host as a user would.
+// One test per feature of the mod, driven through the example host as a user would.
 using System.Diagnostics;
 using System.Globalization;
 using System.Text.RegularExpressions;
@@ -7,7 +7,7 @@ using Xunit;
 
 namespace MadnessBlood.Tests;
 
-public class JobTests
+public class FeatureTests
 {
     private const string Clear = "menu MadnessBlood/Clear All Blood";
 
