@@ -55,7 +55,7 @@ namespace BetterBlood
         /// Segments in append order, so their V0 and I0 offsets rise along the list; Compact relies
         /// on this.
         /// </summary>
-        public readonly System.Collections.Generic.List<BakedStain> Segs = new();
+        public readonly List<BakedStain> Segs = new();
     }
 
     internal sealed class StainBatches
@@ -94,8 +94,8 @@ namespace BetterBlood
         // colour and cell match the first vertex, so spatially clustered splats end up in a shared
         // mesh while scattered stains split into separate batches.
         public bool Add(
-            System.Collections.Generic.List<V3> v, System.Collections.Generic.List<V3> n,
-            System.Collections.Generic.List<V2> uv, System.Collections.Generic.List<int> t,
+            List<V3> v, List<V3> n,
+            List<V2> uv, List<int> t,
             Col color, int colorKey, float light, bool speck, Transform root)
         {
             int vn = v.Count, IN = t.Count;
@@ -172,7 +172,7 @@ namespace BetterBlood
             while (SpeckCount > max && Evict(_specks)) { }
         }
 
-        bool Evict(System.Collections.Generic.Queue<BakedStain> q)
+        bool Evict(Queue<BakedStain> q)
         {
             while (q.Count > 0)
             {
@@ -217,7 +217,7 @@ namespace BetterBlood
             }
         }
 
-        void Age(System.Collections.Generic.Queue<BakedStain> q, float now, float lifetime)
+        void Age(Queue<BakedStain> q, float now, float lifetime)
         {
             // Queues are filled in Born order, so the front holds the oldest; expiry stops at the
             // first live segment still inside its lifetime.
@@ -417,10 +417,10 @@ namespace BetterBlood
         }
 
         // (cell, colour) -> the batch currently being filled at that spot.
-        readonly System.Collections.Generic.Dictionary<long, StainBatch> _open = new();
-        readonly System.Collections.Generic.List<StainBatch> _all = new();
-        readonly System.Collections.Generic.Queue<BakedStain> _fifo = new();
-        readonly System.Collections.Generic.Queue<BakedStain> _specks = new();
+        readonly Dictionary<long, StainBatch> _open = new();
+        readonly List<StainBatch> _all = new();
+        readonly Queue<BakedStain> _fifo = new();
+        readonly Queue<BakedStain> _specks = new();
         float _nextAgeCheck;
     }
 }
